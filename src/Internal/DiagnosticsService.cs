@@ -61,7 +61,7 @@ internal sealed class DiagnosticsService(
 				Directory.CreateDirectory(directory!);
 				// The stream is disposed when the lambda returns, so the file is closed before the
 				// Move below.
-				await using FileStream file = DiagnosticArchive.CreateFile(temporaryPath, overwrite: false);
+				await using FileStream file = DiagnosticArchive.CreateFile(temporaryPath);
 				temporaryCreated = true;
 				DiagnosticReport report = await DiagnosticArchive.WriteAsync(file, temporaryPath, snapshot, sources, options, cancellationToken);
 				return new DiagnosticExportResult(outputPath, snapshot, report.LogFiles, report.Issues);
