@@ -164,7 +164,7 @@ internal static class DiagnosticArchive
         var seen = new HashSet<string>(PathComparer);
         // The issue count before enumeration lets the end of the method tell whether collection
         // added any issue.
-        var sourceFailureReported = issues.Count;
+        var issueCountBeforeCollection = issues.Count;
 
         foreach (var source in sources)
         {
@@ -238,7 +238,7 @@ internal static class DiagnosticArchive
 
         // Added only when nothing was found and nothing was reported. If every path was a
         // directory, the directory issues already explain the empty result.
-        if (result.Count is 0 && issues.Count == sourceFailureReported)
+        if (result.Count is 0 && issues.Count == issueCountBeforeCollection)
         {
             issues.Add(new DiagnosticIssue(
                 "Logs",
