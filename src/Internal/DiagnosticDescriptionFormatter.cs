@@ -47,8 +47,8 @@ internal static class DiagnosticDescriptionFormatter
         const decimal OneMegabyte = OneKilobyte * 1024;
         const decimal OneGigabyte = OneMegabyte * 1024;
         const decimal OneTerabyte = OneGigabyte * 1024;
-        const decimal OnePettabyte = OneTerabyte * 1024;
-        const decimal OneExabyte = OnePettabyte * 1024;
+        const decimal OnePetabyte = OneTerabyte * 1024;
+        const decimal OneExabyte = OnePetabyte * 1024;
 
         decimal decimalBytes = value;
 
@@ -59,8 +59,8 @@ internal static class DiagnosticDescriptionFormatter
             >= OneKilobyte and < OneMegabyte => $"{(decimalBytes / OneKilobyte).ToString("F2", CultureInfo.InvariantCulture)}KB",
             >= OneMegabyte and < OneGigabyte => $"{(decimalBytes / OneMegabyte).ToString("F2", CultureInfo.InvariantCulture)}MB",
             >= OneGigabyte and < OneTerabyte => $"{(decimalBytes / OneGigabyte).ToString("F2", CultureInfo.InvariantCulture)}GB",
-            >= OneTerabyte and < OnePettabyte => $"{(decimalBytes / OneTerabyte).ToString("F2", CultureInfo.InvariantCulture)}TB",
-            >= OnePettabyte and < OneExabyte => $"{(decimalBytes / OnePettabyte).ToString("F2", CultureInfo.InvariantCulture)}PB",
+            >= OneTerabyte and < OnePetabyte => $"{(decimalBytes / OneTerabyte).ToString("F2", CultureInfo.InvariantCulture)}TB",
+            >= OnePetabyte and < OneExabyte => $"{(decimalBytes / OnePetabyte).ToString("F2", CultureInfo.InvariantCulture)}PB",
             >= OneExabyte => $"{(decimalBytes / OneExabyte).ToString("F2", CultureInfo.InvariantCulture)}EB",
             _ => $"{decimalBytes.ToString("F2", CultureInfo.InvariantCulture)}B",
         };
