@@ -226,7 +226,7 @@ internal static class DiagnosticArchive
                 }
             }
             catch (Exception error) when (
-                !(error is OperationCanceledException canceled &&
+                !(error is OperationCanceledException &&
                   cancellationToken.IsCancellationRequested))
             {
                 issues.Add(new DiagnosticIssue(
